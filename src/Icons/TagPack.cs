@@ -60,6 +60,12 @@ public static class TagPack
             // are never added.
             if (string.IsNullOrWhiteSpace(incoming.Name)) continue;
 
+            // The stored name is compared untrimmed, so " Web" and "web" are not treated as the
+            // same tag.
+            var already = vault.Tags.FirstOrDefault(t =>
+                string.Equals(t.Name, incoming.Name, StringComparison.OrdinalIgnoreCase));
+            if (already is not null) continue;
+
             string? iconId = null;
             if (!string.IsNullOrEmpty(incoming.IconPathData))
             {
@@ -75,19 +81,13 @@ public static class TagPack
                         PathData = incoming.IconPathData,
                         Kind = IconKind.Tag,
                     };
-                    // The icon is added before the duplicate-name check, so a tag that is skipped
-                    // can still leave a new icon behind.
+                    // The duplicate-name check ran above, so a tag that is skipped never leaves a
+                    // new icon behind.
                     vault.CustomIcons.Add(existing);
                     icons++;
                 }
                 iconId = existing.Id;
             }
-
-            // The stored name is compared untrimmed, so " Web" and "web" are not treated as the
-            // same tag.
-            var already = vault.Tags.FirstOrDefault(t =>
-                string.Equals(t.Name, incoming.Name, StringComparison.OrdinalIgnoreCase));
-            if (already is not null) continue;
 
             vault.Tags.Add(new TagDefinition
             {

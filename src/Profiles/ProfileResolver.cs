@@ -99,7 +99,7 @@ public static class ProfileResolver
     }
 
     /// <summary>Todos los nodos; cada carpeta antes de los de dentro.</summary>
-    public static IEnumerable<ConnectionNode> All(IEnumerable<ConnectionNode> nodes) =>
+    public static IEnumerable<ConnectionNode> All(this IEnumerable<ConnectionNode> nodes) =>
         nodes.SelectMany(n => n is FolderNode f ? All(f.Children).Prepend(n) : [n]);
 
     private static bool FindPath(IEnumerable<ConnectionNode> nodes, ConnectionNode target, List<FolderNode> path)

@@ -132,7 +132,7 @@ public sealed class SftpService : ISftpBackend, IDisposable
     /// Lee en servidor los bits exactos (suid/sgid/sticky) y dueños. El listado estándar de SFTP
     /// los omite, así que para heredarlos de forma fiable hay que pedir los atributos completos.
     /// </summary>
-    public async Task<(RemotePermissions Permissions, int UserId, int GroupId)> GetAttributesAsync(string path, CancellationToken cancellationToken = default)
+    public async Task<(RemotePermissions Permissions, int OwnerId, int GroupId)> GetAttributesAsync(string path, CancellationToken cancellationToken = default)
     {
         // The SSH.NET call here is synchronous, so it runs on the thread pool; the token only
         // stops the task if it has not started yet.

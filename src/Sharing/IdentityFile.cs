@@ -22,7 +22,7 @@ public static class IdentityFile
 
         // The version is written as 1 and never checked on import.
         var payload = new Payload(Kind, 1, identity.Id, identity.Name, identity.PublicKey, identity.PrivateKey, identity.Created);
-        return SecretText.EncryptWithPassword(JsonSerializer.Serialize(payload), password);
+        return SecretText.EncryptWithPassword(JsonSerializer.Serialize(payload), password, null);
     }
 
     public static SecretIdentity Import(string text, string password)

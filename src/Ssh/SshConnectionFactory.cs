@@ -9,6 +9,9 @@ namespace Lanvivik.Core.Ssh;
 /// <summary>Carries the host key that the server presented and that was not trusted.</summary>
 public sealed class HostKeyRejectedException : Exception
 {
+    public HostKeyRejectedException(HostKeyInfo key)
+        : base($"No se confía en la clave del host {key.Host}:{key.Port} ({key.Fingerprint}).") => Key = key;
+
     public HostKeyInfo Key { get; }
 }
 
