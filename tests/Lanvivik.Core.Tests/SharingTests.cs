@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Lanvivik.Core.Sharing;
 
 namespace Lanvivik.Core.Tests;
@@ -100,7 +99,7 @@ public class SecretKeysTests
         try
         {
             var key = Path.Combine(dir.FullName, "id_ed25519");
-            KeyGen("-t ed25519 -N frase -C yo@test -f " + key);
+            SshServer.Run("ssh-keygen", "-q -t ed25519 -N frase -C yo@test -f " + key);
             var identity = SecretKeys.FromSshKeyFile(key, "frase");
             Assert.True(identity.IsSsh);
             Assert.Equal("", identity.PrivateKey);
@@ -115,17 +114,10 @@ public class SecretKeysTests
             Assert.Contains(identity.KeyPath!, Assert.Throws<SecretTextException>(() => SecretKeys.PrivateKeyOf(identity)).Message);
 
             var ecdsa = Path.Combine(dir.FullName, "id_ecdsa");
-            KeyGen("-t ecdsa -N \"\" -f " + ecdsa);
+            SshServer.Run("ssh-keygen", "-q -t ecdsa -N \"\" -f " + ecdsa);
             Assert.Throws<ArgumentException>(() => SecretKeys.FromSshKeyFile(ecdsa, ""));
         }
         finally { dir.Delete(true); }
-    }
-
-    internal static void KeyGen(string arguments)
-    {
-        using var process = Process.Start(new ProcessStartInfo("ssh-keygen", "-q " + arguments) { RedirectStandardOutput = true })!;
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
     }
 }
 
