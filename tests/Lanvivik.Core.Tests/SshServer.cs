@@ -23,7 +23,7 @@ public sealed class SshServer : IDisposable
     {
         Dir = Directory.CreateTempSubdirectory("lanvivik-sshd").FullName;
         // The server reads authorized_keys as the test account.
-        File.SetUnixFileMode(Dir, (UnixFileMode)0b111_101_101);
+        Run("chmod", "755 " + Dir);
         if (Run("id", "-u " + User, check: false).Code != 0)
             Run("useradd", $"-m -s /bin/bash {User}");
         Run("usermod", $"-aG users {User}");
