@@ -145,7 +145,7 @@ public static class TunnelManagerImporter
                     Host = hostname,
                     Port = port,
                     Username = user,
-                    AuthMethod = authType == "PrivateKey" ? AuthMethod.PrivateKey : AuthMethod.Agent,
+                    AuthMethod = authType switch { "PrivateKey" => AuthMethod.PrivateKey, "Password" => AuthMethod.Password, _ => AuthMethod.Agent },
                     Password = authType == "Password" ? Text(h, "Password") is { Length: > 0 } pw ? pw : null : null,
                     Notes = Text(h, "RemoteCommand") is { Length: > 0 } rc
                         ? "Comando remoto en SSH Tunnel Manager: " + rc

@@ -388,8 +388,9 @@ public static class SecretText
             throw new SecretTextException("El texto está incompleto o alterado.");
 
         var seconds = BinaryPrimitives.ReadInt64BigEndian(reader.Bytes(8));
-        // FromUnixTimeSeconds throws for values outside its range, and a pasted text can hold any
-        // 64-bit number.
+        // A pasted text can hold any 64-bit number; one outside DateTimeOffset's range is altered.
+        if (seconds < DateTimeOffset.MinValue.ToUnixTimeSeconds() || seconds > DateTimeOffset.MaxValue.ToUnixTimeSeconds())
+            throw new SecretTextException("El texto está incompleto o alterado.");
         DateTimeOffset? expires = seconds is 0 ? null : DateTimeOffset.FromUnixTimeSeconds(seconds);
 
         var recipients = new List<string>();

@@ -26,9 +26,12 @@ public sealed class InSessionLogin
         @"\b(invalid|incorrect|denied|failed|failure|bad|wrong|rejected|incorrecto|denegado)\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-    /// <summary>Escape sequences and control characters, stripped before matching.</summary>
+    /// <summary>
+    /// Escape sequences and control characters, stripped before matching. An ESC that may still
+    /// begin a sequence (at the end, or before "[", "(", ")", "=" or ">") is kept for the next call.
+    /// </summary>
     private static readonly Regex Escapes = new(
-        @"\x1B\[[0-9;?]*[ -/]*[@-~]|\x1B[()][A-Za-z0-9]|\x1B[=>]|[\x00-\x08\x0B\x0C\x0E-\x1F]",
+        @"\x1B\[[0-9;?]*[ -/]*[@-~]|\x1B[()][A-Za-z0-9]|\x1B[=>]|\x1B(?![\[()=>]|$)|[\x00-\x08\x0B\x0C\x0E-\x1A\x1C-\x1F]",
         RegexOptions.Compiled);
 
     /// <summary>How much of the relay's recent output is kept for matching.</summary>

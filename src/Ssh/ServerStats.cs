@@ -22,7 +22,7 @@ public sealed record HostInfo(string Os, string Kernel, string Cpu, int Cores,
     public const string Command =
         "echo '##OS'; cat /etc/os-release 2>/dev/null; " +
         "echo '##KERNEL'; uname -sr 2>/dev/null; " +
-        "echo '##CPU'; grep -m1 -E '^(model name|Model|Hardware|cpu model)' /proc/cpuinfo 2>/dev/null | cut -d: -f2- || sysctl -n machdep.cpu.brand_string 2>/dev/null; " +
+        "echo '##CPU'; { grep -m1 -E '^(model name|Model|Hardware|cpu model)' /proc/cpuinfo 2>/dev/null || sysctl -n machdep.cpu.brand_string 2>/dev/null; } | cut -d: -f2-; " +
         "echo '##CORES'; nproc 2>/dev/null || getconf _NPROCESSORS_ONLN 2>/dev/null || grep -c ^processor /proc/cpuinfo 2>/dev/null; " +
         "echo '##MEM'; grep MemTotal /proc/meminfo 2>/dev/null || sysctl -n hw.physmem 2>/dev/null; " +
         "echo \"MemBlocks: $(cat /sys/devices/system/memory/block_size_bytes 2>/dev/null) $(cat /sys/devices/system/memory/memory*/online 2>/dev/null | grep -c 1)\"; " +

@@ -139,6 +139,11 @@ public static partial class SshConnectionFactory
             // An empty passphrase goes through the no-passphrase constructor.
             return string.IsNullOrEmpty(passphrase) ? new PrivateKeyFile(path) : new PrivateKeyFile(path, passphrase);
         }
+        catch (System.Security.Cryptography.CryptographicException)
+        {
+            // A PEM key decrypted with the wrong passphrase fails its padding check.
+            throw new ArgumentException("Passphrase de la clave privada incorrecta.");
+        }
         catch (SshPassPhraseNullOrEmptyException)
         {
             throw new ArgumentException("La clave privada está cifrada: hace falta su passphrase.");

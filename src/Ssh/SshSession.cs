@@ -69,6 +69,8 @@ public sealed class SshSession : IDisposable
             height: 0,
             bufferSize: 64 * 1024);
 
+        // A successful reconnect leaves the session open again.
+        Volatile.Write(ref _closed, 0);
         // Reading blocks, so it runs on a dedicated long-running thread instead of a pool thread.
         _ = Task.Factory.StartNew(ReadLoop, TaskCreationOptions.LongRunning);
     }

@@ -45,8 +45,9 @@ public static class SyntaxFiles
             return Caddy;
         }
 
-        // name is compared lowercased, so "Dockerfile" matches too.
-        if (name is "dockerfile" || extension is ".sh" or ".bash" or ".zsh" or ".env" or ".profile" or ".bashrc")
+        // name is compared lowercased, so "Dockerfile" matches too; dot files such as ".bashrc"
+        // have no extension and match by name.
+        if (name is "dockerfile" or ".env" or ".profile" or ".bashrc" || extension is ".sh" or ".bash" or ".zsh" or ".env" or ".profile" or ".bashrc")
         {
             return Shell;
         }
@@ -109,8 +110,7 @@ public static class SyntaxFiles
             .Select(s => s.ToLowerInvariant()).ToArray();
         var name = segments.Length > 0 ? segments[^1] : "";
         var dot = name.LastIndexOf('.');
-        // dot > 0 keeps a leading-dot name like ".bashrc" extensionless, so it never matches the
-        // ".bashrc" extension case; "a.conf" gives ".conf".
+        // dot > 0 keeps a leading-dot name like ".bashrc" extensionless; "a.conf" gives ".conf".
         return (name, dot > 0 ? name[dot..] : "", segments.Length > 1 ? segments[..^1] : []);
     }
 }

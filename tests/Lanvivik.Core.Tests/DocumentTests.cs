@@ -153,6 +153,10 @@ public class TunnelManagerImporterTests
             var again = TunnelManagerImporter.Import(vault, Xml);
             Assert.Equal((0, 2, 0, 2), (again.JumpsAdded, again.JumpsReused, again.TunnelsAdded, again.TunnelsDuplicated));
             Assert.Empty(again.Keys);
+
+            var byPassword = new VaultData();
+            TunnelManagerImporter.Import(byPassword, "<Database><Hosts><HostInfo Name=\"p\"><Hostname>p</Hostname><AuthType>Password</AuthType><Password>pw</Password></HostInfo></Hosts></Database>");
+            Assert.Equal((AuthMethod.Password, "pw"), (byPassword.Jumps[0].AuthMethod, byPassword.Jumps[0].Password));
         }
         finally { File.Delete(path); }
     }

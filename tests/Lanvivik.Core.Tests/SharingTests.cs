@@ -40,6 +40,11 @@ public class SecretTextTests
         Assert.Throws<SecretTextException>(() => SecretText.Inspect("rm1.zz.AAAA"));
         Assert.Throws<SecretTextException>(() => SecretText.Inspect("rm1.pw.AQ"));
         Assert.Throws<SecretTextException>(() => SecretText.Inspect("rm1.pw.AQEAAAAA"));
+        // The fourth body character, after "rm1.pw.\n", holds the expiry's top byte: 'B' puts it
+        // outside DateTimeOffset's range.
+        var plain = SecretText.EncryptWithPassword("x", "pw", null);
+        var farExpiry = plain[..11] + 'B' + plain[12..];
+        Assert.Equal("El texto está incompleto o alterado.", Assert.Throws<SecretTextException>(() => SecretText.Inspect(farExpiry)).Message);
         Assert.Equal("rm1.pw.abc", SecretText.Clean("«rm1.pw.\n a b\"c»..."));
     }
 

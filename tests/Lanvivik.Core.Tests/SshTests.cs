@@ -34,6 +34,11 @@ public class SshSessionTests(SshServer server)
         Assert.Null(await closed.Task.WaitAsync(Wait));
         Assert.False(session.IsConnected);
         await Assert.ThrowsAsync<InvalidOperationException>(() => session.RunCommandAsync("true"));
+
+        // Reconnecting the same session leaves it open again.
+        await session.ConnectAsync(80, 24);
+        Assert.True(session.IsConnected);
+        Assert.Equal(SshServer.User + "\n", await session.RunCommandAsync("id -un"));
     }
 
     [Fact]
@@ -106,6 +111,30 @@ public class SshConnectionFactoryTests(SshServer server)
         Assert.Contains("hace falta su passphrase", Assert.Throws<ArgumentException>(() => SshConnectionFactory.LoadKeyFile(encrypted, "")).Message);
         Assert.Equal("Passphrase de la clave privada incorrecta.", Assert.Throws<ArgumentException>(() => SshConnectionFactory.LoadKeyFile(encrypted, "mala")).Message);
         Assert.NotNull(SshConnectionFactory.LoadKeyFile(encrypted, "frase").Key);
+        // A PEM key from "ssh-keygen -m PEM -t rsa -b 1024 -N frase"; fixed, as one key in 256
+        // decrypts with the wrong passphrase to valid padding.
+        var pem = Path.Combine(server.Dir, "id_pem");
+        File.WriteAllText(pem, """
+            -----BEGIN RSA PRIVATE KEY-----
+            Proc-Type: 4,ENCRYPTED
+            DEK-Info: AES-128-CBC,DF72BBFAA6F72197F36CDEF5AEA3852B
+
+            IrAMUCTD4KtTedEp71/or5k7sHzV1fJpLjDVE8eamxSsNmAf2bjj8f3YEK24D4EI
+            tZLz9LD0Y4OX7+fXBIOFtUz8jfvpeH10P/iiLnlBdSwcqGWMD1mUJYAQv8R0eFq3
+            uIJALLB+PcxkWZs9XrElOvtoEoQw644NyOu+Yb1zN6effltTASvekp0MQelQMUoJ
+            4xaPqQvWUgt/rGj3JNardw0Rmtdd/5murfJz9HJAZJ0us7nc7hsXOH0hEHJkrqBW
+            usy6Los5LSe571jqK1NqvShpS0Nss31fjcvQATM4fRjZBT03mTwl7CnwvKwdg6DD
+            cgta3pmLwwp1nwbtX+pl8rAswsPoiJuKa+gomXW6682k5VmKvuQbCbOUbj/qzFW3
+            Aqq+vrLon0seNInOjGUfr+94WeSktkhRqjpzPshu30soKpasNPfd2jfs8SW12mmm
+            aGDLO0oBAuKwAc0TrZ0ns3Ld/flLZiOy6kLy9WZRlgympC6+TYEj2vfGCRmSpQNx
+            6HKgcoEj56RlasmPpli4vOe88YAObq0HGYeGv3vxni6j1zr6hJaNweO0Haf0mhML
+            84Hbmzpl+zr65fuCBUQZxQviIdTYDQd1FpZ63h4GpF4oY5KV4OqOjTLNK1YJLC8K
+            57AVyBRGjldPZbUaSsyODc0jnsAOTVyKUSaEUq/AC/g/7mcQPqeehV90qS5KNxxA
+            q3mzNhGzCpOBqsd5NmehVbZh7MeyeVE5jwj6y96mk1Op+i/BG9fn6SxgfHHIcc1f
+            IkRwUGKeSu7P1bjDL1CAnusukFjOW3oaJS2E2VoVP6LzS9McWf/qS1YIcXWDttYf
+            -----END RSA PRIVATE KEY-----
+            """);
+        Assert.Equal("Passphrase de la clave privada incorrecta.", Assert.Throws<ArgumentException>(() => SshConnectionFactory.LoadKeyFile(pem, "mala")).Message);
 
         var entry = server.Entry();
         entry.PrivateKeyPath = " ";
@@ -254,6 +283,13 @@ public class ServerStatsTests(SshServer server)
         Assert.InRange(info.MemoryBytes, memTotal, memTotal + memTotal / 4);
         Assert.NotEmpty(info.Disks);
         Assert.All(info.Disks, d => Assert.InRange(d.UsedFraction, 0, 1));
+
+        // A server without /proc/cpuinfo (macOS) names its CPU through sysctl.
+        var bin = Directory.CreateDirectory(Path.Combine(server.Dir, "bin")).FullName;
+        File.WriteAllText(Path.Combine(bin, "sysctl"), "#!/bin/sh\necho 'Apple M2'\n");
+        SshServer.Run("chmod", $"755 {bin}/sysctl");
+        var mac = HostInfo.Parse(await session.RunCommandAsync($"PATH={bin}:$PATH; " + HostInfo.Command.Replace("/proc/cpuinfo", "/nonexistent")));
+        Assert.Equal("Apple M2", mac.Cpu);
     }
 
     [Fact]

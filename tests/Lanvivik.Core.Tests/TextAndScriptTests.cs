@@ -65,7 +65,7 @@ public class SyntaxFilesTests
     [InlineData("compose.yml", SyntaxFiles.Yaml, FoldStyle.Indentation)]
     [InlineData("/etc/ssh/sshd.conf", SyntaxFiles.Config, FoldStyle.Indentation)]
     [InlineData("/var/log/app.log", SyntaxFiles.Log, FoldStyle.None)]
-    [InlineData("/home/u/.bashrc", null, FoldStyle.Indentation)]
+    [InlineData("/home/u/.bashrc", SyntaxFiles.Shell, FoldStyle.Indentation)]
     [InlineData("data.json", null, FoldStyle.Braces)]
     [InlineData("page.XML", null, FoldStyle.Markup)]
     public void ChoosesColoringAndFoldingFromThePath(string path, string? coloring, FoldStyle fold)
@@ -141,6 +141,12 @@ public class InSessionLoginTests
         Assert.Equal(InSessionLoginState.Done, login.State);
         Assert.True(login.Finished);
         Assert.Null(login.Feed("login: ", T0.AddSeconds(10)));
+
+        // An escape sequence split across two calls is still stripped before matching.
+        var split = new InSessionLogin("admin", "s3cret");
+        Assert.Null(split.Feed("\x1B", T0));
+        Assert.Equal("s3cret\r", split.Feed("[0mPassword: ", T0));
+        Assert.Equal(InSessionLoginState.Verifying, split.State);
     }
 
     [Fact]
