@@ -23,9 +23,10 @@ public class SecretTextTests
         var expired = Assert.Throws<SecretExpiredException>(() => SecretText.DecryptWithPassword(text, "correcta", expires.AddSeconds(1)));
         Assert.Equal(expires, expired.Expired);
 
-        // Changing one character of the body breaks it.
-        var last = text[^1];
-        var tampered = text[..^1] + (last == 'A' ? 'B' : 'A');
+        // Changing one character in the middle of the body breaks it (the last one may carry only
+        // bits that decoding drops).
+        var middle = text.Length / 2;
+        var tampered = text[..middle] + (text[middle] == 'A' ? 'B' : 'A') + text[(middle + 1)..];
         Assert.Throws<SecretTextException>(() => SecretText.DecryptWithPassword(tampered, "correcta"));
     }
 
