@@ -173,11 +173,11 @@ public static partial class SvgIconParser
         var data = ToPath(element);
         if (data is { Length: > 0 })
         {
-            // An unfilled shape with a stroke counts as stroke-only; an unfilled shape without a
-            // stroke is skipped without being counted.
+            // An unfilled shape with a stroke, its own or inherited, counts as stroke-only; an
+            // unfilled shape without a stroke is skipped without being counted.
             if (filled)
                 shapes.Add(new SvgShape(data, matrix, evenOdd));
-            else if (Style(element, "stroke") is { } stroke && !stroke.Equals("none", StringComparison.OrdinalIgnoreCase))
+            else if (element.AncestorsAndSelf().Select(e => Style(e, "stroke")).FirstOrDefault(s => s is not null) is { } stroke && !stroke.Equals("none", StringComparison.OrdinalIgnoreCase))
                 seen.StrokeOnly++;
         }
         else if (name.Equals("line", StringComparison.OrdinalIgnoreCase))

@@ -60,10 +60,9 @@ public static class TagPack
             // are never added.
             if (string.IsNullOrWhiteSpace(incoming.Name)) continue;
 
-            // The stored name is compared untrimmed, so " Web" and "web" are not treated as the
-            // same tag.
+            // The name is compared trimmed, as it is stored, so " Web" and "web" are the same tag.
             var already = vault.Tags.FirstOrDefault(t =>
-                string.Equals(t.Name, incoming.Name, StringComparison.OrdinalIgnoreCase));
+                string.Equals(t.Name, incoming.Name.Trim(), StringComparison.OrdinalIgnoreCase));
             if (already is not null) continue;
 
             string? iconId = null;

@@ -57,9 +57,12 @@ public sealed class SftpService : ISftpBackend, IDisposable
             // It reuses the SFTP client's ConnectionInfo, so it targets the same host with the
             // same credentials without prompting again.
             _shell = new Renci.SshNet.SshClient(client.ConnectionInfo);
+            // The second connection checks the host key as the SFTP one does.
+            var rejectedKey = Ssh.SshConnectionFactory.AttachHostKeyCheck(_shell, entry, verifyHostKey);
             if (entry.KeepAliveSeconds > 0)
                 _shell.KeepAliveInterval = TimeSpan.FromSeconds(entry.KeepAliveSeconds);
-            await _shell.ConnectAsync(cancellationToken).ConfigureAwait(false);
+            try { await _shell.ConnectAsync(cancellationToken).ConfigureAwait(false); }
+            catch (Exception) when (rejectedKey() is { } keyRejected) { throw new Ssh.HostKeyRejectedException(keyRejected); }
         }
         using var cmd = _shell.CreateCommand(command);
         // Each command gets a fixed 20 second timeout, independent of the cancellation token.

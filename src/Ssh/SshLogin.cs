@@ -183,7 +183,7 @@ public static class SshLogin
                 // sent.
                 Forget(entry);
                 report?.Invoke(string.IsNullOrEmpty(profile.Password)
-                    ? "El servidor no aceptó las claves del agente SSH."
+                    ? agentKeys.Count > 0 ? "El servidor no aceptó las claves del agente SSH." : "Acceso denegado."
                     : $"El servidor no aceptó las credenciales del perfil \"{profile.Name}\".");
             }
         }

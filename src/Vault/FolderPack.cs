@@ -432,6 +432,8 @@ public static class PasswordGenerator
             var position = positions[RandomNumberGenerator.GetInt32(positions.Count)];
             positions.Remove(position);
             chars[position] = set[RandomNumberGenerator.GetInt32(set.Length)];
+            // A class that the fill-in left with one position keeps it, as in the first pass.
+            positions.RemoveAll(i => classes.Any(s => s.Contains(chars[i]) && chars.Count(c => s.Contains(c)) == 1));
         }
 
         return new string(chars);

@@ -57,6 +57,13 @@ public sealed class SftpServiceTests(SshServer server) : IDisposable
 
         Assert.Equal(SshServer.User + "\n", await sftp.RunCommandAsync("id -un"));
         Assert.Equal("hola", await sftp.RunCommandAsync($"cat {folder.FullPath}/a.txt"));
+        // The command connection asks about the host key too, and a refusal stops it.
+        var asked = 0;
+        using (var refusing = new SftpService(server.Entry(), _ => ++asked == 1))
+        {
+            await refusing.ConnectAsync();
+            await Assert.ThrowsAsync<Ssh.HostKeyRejectedException>(() => refusing.RunCommandAsync("true"));
+        }
 
         await sftp.DeleteAsync(new RemoteItem("x", root, true, false, 0, default, "", 0, 0, 0, null, null));
         Assert.False(await sftp.ExistsAsync(root));
