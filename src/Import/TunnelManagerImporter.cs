@@ -42,12 +42,12 @@ public static class TunnelManagerImporter
 
         // Key and IV both come from the password with a fixed salt, so the same password always
         // yields the same IV; files must be read and written with this exact derivation.
-        var (keyIv, iv) = Derive(password);
+        var (key, iv) = Derive(password);
         byte[] plain;
         try
         {
             using var aes = Aes.Create();
-            aes.Key = keyIv;
+            aes.Key = key;
             plain = aes.DecryptCbc(file, iv, PaddingMode.PKCS7);
         }
         catch (CryptographicException)
@@ -75,9 +75,9 @@ public static class TunnelManagerImporter
     /// </summary>
     public static byte[] Encrypt(string xml, string password)
     {
-        var (keyIv, iv) = Derive(password);
+        var (key, iv) = Derive(password);
         using var aes = Aes.Create();
-        aes.Key = keyIv;
+        aes.Key = key;
         // The marker must precede the XML so that Decrypt accepts the result.
         var plain = Magic.Concat(Encoding.UTF8.GetBytes(xml));
         return aes.EncryptCbc(plain.ToArray(), iv, PaddingMode.PKCS7);

@@ -172,9 +172,9 @@ public static class SecretText
 
             // The nonce is part of the header before it is taken as AAD, so the wrapped keys and
             // the nonce are all authenticated by the outer seal.
-            var header1 = header.ToArray();
-            return Pack(SecretMode.Recipients, header1,
-                        Seal(messageKey, nonce, Encoding.UTF8.GetBytes(text), header1));
+            var headerBytes = header.ToArray();
+            return Pack(SecretMode.Recipients, headerBytes,
+                        Seal(messageKey, nonce, Encoding.UTF8.GetBytes(text), headerBytes));
         }
         finally { CryptographicOperations.ZeroMemory(messageKey); CryptographicOperations.ZeroMemory(ownPrivate); }
     }

@@ -48,11 +48,11 @@ public static partial class SecureCrtKeywords
         }
 
         var rules = new List<HighlightRule>();
-        foreach (var (pattern, color, keepSuffix) in entries.Take(MaxRules))
+        foreach (var (pattern, color, isPartial) in entries.Take(MaxRules))
         {
             // Partial entries are kept as regular expressions; the others are escaped so they
             // match literally.
-            var effective = keepSuffix ? pattern : Regex.Escape(pattern);
+            var effective = isPartial ? pattern : Regex.Escape(pattern);
             // Patterns that do not compile are skipped rather than failing the whole import.
             try { _ = new Regex(effective); } catch (ArgumentException) { continue; }
             // Rules sharing the fallback color get an empty color.
