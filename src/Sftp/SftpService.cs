@@ -1,4 +1,3 @@
-using System.Buffers;
 using Lanvivik.Core.Models;
 using Renci.SshNet;
 using Renci.SshNet.Sftp;
@@ -56,7 +55,7 @@ public sealed class SftpService : ISftpBackend, IDisposable
             _shell?.Dispose();
             // It reuses the SFTP client's ConnectionInfo, so it targets the same host with the
             // same credentials without prompting again.
-            _shell = new Renci.SshNet.SshClient(client.ConnectionInfo);
+            _shell = new SshClient(client.ConnectionInfo);
             // The second connection checks the host key as the SFTP one does.
             var rejectedKey = Ssh.SshConnectionFactory.AttachHostKeyCheck(_shell, entry, verifyHostKey);
             if (entry.KeepAliveSeconds > 0)

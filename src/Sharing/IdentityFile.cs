@@ -36,8 +36,8 @@ public static class IdentityFile
         // Malformed JSON, a wrong Kind, or keys that are not 32 bytes after Base64URL decoding all
         // produce the same error.
         if (payload?.Kind != Kind ||
-            Base64Url.TryDecode(payload.PublicKey)?.Length != 32 ||
-            Base64Url.TryDecode(payload.PrivateKey)?.Length != 32)
+            Base64Url.TryDecode(payload.PublicKey)?.Length != SecretKeys.KeyLength ||
+            Base64Url.TryDecode(payload.PrivateKey)?.Length != SecretKeys.KeyLength)
             throw new SecretTextException("El fichero no contiene una identidad de LanviVik.");
 
         // KeyPath and Passphrase are not in the payload, so an imported identity is never an SSH

@@ -129,7 +129,7 @@ public static class SecretText
         // Keys that are not 32 bytes are dropped silently, and duplicates are compared by hex so
         // two equal arrays count once; an empty result is rejected below.
         var recipients = recipientPublicKeys
-            .Where(k => k.Length == MessageKeyLength)
+            .Where(k => k.Length == SecretKeys.KeyLength)
             .DistinctBy(k => Convert.ToHexString(k))
             .ToList();
         if (recipients.Count == 0)
@@ -235,7 +235,7 @@ public static class SecretText
 
         var reader = new Reader(body);
         var info = ReadHeader(reader, mode).Info;
-        var ownPublic = reader.Bytes(MessageKeyLength);
+        var ownPublic = reader.Bytes(SecretKeys.KeyLength);
 
         var recipientCount = reader.Byte();
         var recipients = new List<(string KeyId, byte[] Id, byte[] WrappedKey)>();
@@ -254,7 +254,7 @@ public static class SecretText
         // Sólo cuentan las identidades cuya clave pública se puede leer.
         var mine = identities
                    .Select(identity => (Identity: identity, PublicKey: Base64Url.TryDecode(identity.PublicKey)))
-                   .Where(i => i.PublicKey is { Length: MessageKeyLength })
+                   .Where(i => i.PublicKey is { Length: SecretKeys.KeyLength })
                    .ToList();
         if (mine.Count == 0)
             throw new SecretTextException("No tienes ninguna identidad con la que abrirlo: crea una en Claves.");
@@ -267,7 +267,7 @@ public static class SecretText
             if (hit.WrappedKey is null) continue;
 
             var privateKey = SecretKeys.PrivateKeyOf(identity);
-            if (privateKey.Length != MessageKeyLength)
+            if (privateKey.Length != SecretKeys.KeyLength)
                 throw new SecretTextException($"La identidad \"{identity.Name}\" no tiene clave privada utilizable.");
 
             byte[] wrapping;
@@ -398,7 +398,7 @@ public static class SecretText
         {
             // En los dos modos la cabecera pasa por los mismos datos autenticados: cambiar la fecha o uno de los identificadores del principio rompe el texto.
             var start = reader.Position;
-            reader.Bytes(MessageKeyLength);
+            reader.Bytes(SecretKeys.KeyLength);
             var n = reader.Byte();
             for (var i = 0; i < n; i++)
             {

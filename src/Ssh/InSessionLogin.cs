@@ -73,7 +73,7 @@ public sealed class InSessionLogin
         if (_tail.Length > TailLength) _tail = _tail[^TailLength..];
         // Only the text after the last line break is matched against prompts; LastIndexOfAny gives
         // -1 when there is none, so the whole tail is used.
-        var last = _tail[(Math.Max(_tail.LastIndexOfAny(['\r', '\n']), -1) + 1)..];
+        var last = _tail[(_tail.LastIndexOfAny(['\r', '\n']) + 1)..];
 
         if (State == InSessionLoginState.Verifying)
         {

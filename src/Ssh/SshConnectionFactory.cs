@@ -68,7 +68,7 @@ public static partial class SshConnectionFactory
         {
             // Keys carried by the credentials are offered before the password.
             if (credentials?.Keys is { Count: > 0 } keys)
-                methods.Add(new PrivateKeyAuthenticationMethod(username, [.. credentials.Keys]));
+                methods.Add(new PrivateKeyAuthenticationMethod(username, [.. keys]));
 
             // With a profile login only the profile's password counts, and it may be null;
             // otherwise a per-connection password overrides the entry's.

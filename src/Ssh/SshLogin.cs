@@ -122,7 +122,7 @@ public static class SshLogin
         var keys = OrderKeys(profile.Keys, login.LastKeyPath);
         if (keys.Count > 5)
         {
-            report?.Invoke($"El perfil \"{profile.Name}\" tiene {keys.Count} claves; se prueban {5}.");
+            report?.Invoke($"El perfil \"{profile.Name}\" tiene {keys.Count} claves; se prueban 5.");
             keys = keys.Slice(0, 5);
         }
 

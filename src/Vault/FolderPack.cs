@@ -395,7 +395,7 @@ public static class PasswordGenerator
             // Each byte gives two hex digits, so an odd length rounds up and trims: length 5 takes
             // 3 bytes, 6 digits, then keeps 5.
             return Convert.ToHexStringLower(
-                System.Security.Cryptography.RandomNumberGenerator.GetBytes((options.Length + 1) / 2))[..options.Length];
+                RandomNumberGenerator.GetBytes((options.Length + 1) / 2))[..options.Length];
         }
 
         var classes = Classes(options);
